@@ -35,7 +35,7 @@ internal static class Ui
     {
         var sw = Stopwatch.StartNew();
         while (!task.IsCompleted && sw.ElapsedMilliseconds < 60_000) { Application.DoEvents(); Thread.Sleep(10); }
-        return task.GetAwaiter().GetResult();
+        return task.IsCompleted ? task.GetAwaiter().GetResult() : throw new TimeoutException();
     }
 }
 

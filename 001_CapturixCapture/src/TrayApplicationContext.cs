@@ -173,8 +173,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         using var dialog = new FolderBrowserDialog
         {
             Description = "Carpeta donde guardar las capturas",
-            UseDescriptionForTitle = true,
-            InitialDirectory = _store.Folder
+            SelectedPath = _store.Folder
         };
         // Closing the dialog without choosing leaves the location unchanged.
         if (dialog.ShowDialog() == DialogResult.OK)
@@ -439,7 +438,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
             if (result is null) { Log.Info("Captura cancelada"); return; } // cancelada por el usuario
             Log.Info($"Captura de {result.Image.Width}x{result.Image.Height} ({result.Source}) en {sw.ElapsedMilliseconds} ms");
 
-            if (_settings.CopyToClipboard) Clipboard.SetImage(result.Image);
+            // A copy: Mono's clipboard keeps the image it is given, and this one is disposed after saving.
+            if (_settings.CopyToClipboard) Clipboard.SetImage(new Bitmap(result.Image));
         }
         catch (Exception ex)
         {

@@ -1,0 +1,217 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Reflection;
+using Capturix.Capture;
+using Capturix.Common;
+using Capturix.Common.Format;
+using Xunit;
+
+namespace Capturix.Tests;
+
+/// <summary>The tray program as it starts, driven through its menu, its hotkeys and the X pointer.</summary>
+public sealed class TrayTests : IDisposable
+{
+    private readonly TrayApplicationContext _app;
+    private readonly string _folder;
+
+    public TrayTests()
+    {
+        File.Delete(AppSettings.SettingsPath);
+        _folder = Path.Combine(RecordingTests.TempDir(), "capturas");
+        AppSettings.Update(s => { s.SaveLocation = "custom"; s.LibraryFolder = _folder; });
+        _app = new TrayApplicationContext();
+    }
+
+    public void Dispose()
+    {
+        _app.ExitThread();
+        File.Delete(AppSettings.SettingsPath);
+    }
+
+    private ContextMenuStrip Menu =>
+        ((NotifyIcon)typeof(TrayApplicationContext).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_app)).ContextMenuStrip;
+
+    private ToolStripMenuItem Item(string text) => Menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text);
+
+    /// <summary>Clicks a menu command while xdotool plays the given pointer and key actions on the selector.</summary>
+    private void Click(string text, string? xdotool = null)
+    {
+        if (xdotool is not null) Process.Start("xdotool", "sleep 1.5 " + xdotool);
+        Item(text).PerformClick();
+    }
+
+    /// <summary>Settings changed outside the tray are read again when its menu opens.</summary>
+    private void Update(Action<AppSettings> change)
+    {
+        AppSettings.Update(change);
+        Menu.Show(0, 0);
+        Ui.Pump(200);
+        Menu.Close();
+    }
+
+    private string[] Files(string pattern) => Directory.Exists(_folder) ? Directory.GetFiles(_folder, pattern) : [];
+
+    private string WaitForFile(string pattern, int count = 1, int ms = 15_000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (Files(pattern).Length < count && sw.ElapsedMilliseconds < ms) Ui.Pump(100);
+        Ui.Pump(300);
+        return Files(pattern).OrderBy(File.GetLastWriteTimeUtc).Last();
+    }
+
+    private static string Drag(int x0, int y0, int x1, int y1) =>
+        $"mousemove {x0} {y0} mousedown 1 mousemove {(x0 + x1) / 2} {(y0 + y1) / 2} sleep 0.2 mousemove {x1} {y1} sleep 0.2 mouseup 1";
+
+    [Fact]
+    public void FullScreenByHotkeyAndMonitorFromTheMenuSaveWithPngAndClipboard()
+    {
+        Update(s => s.SavePngCopy = true);
+        Process.Start("xdotool", "key ctrl+shift+f")!.WaitForExit();
+        var full = CpxFile.Read(WaitForFile("*.cpx"));
+        Assert.Equal((1280, 800, "Pantalla completa"), (full.Page.Width, full.Page.Height, full.Metadata.Source));
+        Assert.Single(Files("*.png"));
+        Assert.True(Clipboard.ContainsImage());
+
+        Update(s => s.FullScreenMode = "cursor");
+        Click("Pantalla completa");
+        Assert.Equal("Monitor", CpxFile.Read(WaitForFile("*.cpx", 2)).Metadata.Source);
+    }
+
+    [Fact]
+    public void RegionIsDraggedOrAWindowClickedAndEscapeCancels()
+    {
+        Click("Capturar región", Drag(100, 100, 300, 250));
+        var region = CpxFile.Read(WaitForFile("*.cpx"));
+        Assert.Equal((201, 151, "Región"), (region.Page.Width, region.Page.Height, region.Metadata.Source));
+
+        Click("Capturar región", "key Escape");
+        Ui.Pump(3000);
+        Assert.Single(Files("*.cpx"));
+
+        using var target = Ui.Show(new Rectangle(500, 300, 180, 120), "Objetivo");
+        Click("Capturar región", "mousemove 560 350 click 1");
+        var window = CpxFile.Read(WaitForFile("*.cpx", 2));
+        Assert.Equal((180, 120, "Ventana: Objetivo"), (window.Page.Width, window.Page.Height, window.Metadata.Source));
+    }
+
+    [Fact]
+    public void ActiveWindowTakesTheFocusedWindowAndItsTitle()
+    {
+        using var target = Ui.Show(new Rectangle(200, 200, 150, 100), "Documento activo");
+        Cursor.Position = new Point(250, 250);
+        Click("Ventana activa");
+        var cpx = CpxFile.Read(WaitForFile("*.cpx"));
+        Assert.Equal((150, 100, "Ventana: Documento activo"), (cpx.Page.Width, cpx.Page.Height, cpx.Metadata.Source));
+    }
+
+    [Fact]
+    public void TextOfTheAreaGoesToTheClipboardAndAnEmptyAreaLeavesIt()
+    {
+        using var form = Ui.Show(new Rectangle(100, 100, 500, 120), "Texto", Color.White);
+        form.Controls.Add(new Label { Text = "Hola mundo", Font = new Font("DejaVu Sans", 28), ForeColor = Color.Black, AutoSize = true, Location = new Point(20, 30) });
+        Ui.Pump(300);
+        Click("Capturar texto (OCR)", Drag(105, 105, 590, 210));
+        var sw = Stopwatch.StartNew();
+        while (!Clipboard.GetText().Contains("Hola") && sw.ElapsedMilliseconds < 15_000) Ui.Pump(200);
+        Assert.Contains("Hola mundo", Clipboard.GetText());
+
+        Click("Capturar texto (OCR)", Drag(400, 400, 600, 500));
+        Ui.Pump(6000);
+        Assert.Contains("Hola mundo", Clipboard.GetText());
+    }
+
+    /// <summary>The control bar once its countdown is over.</summary>
+    private static Form WaitUntilRecording()
+    {
+        var sw = Stopwatch.StartNew();
+        Form? bar = null;
+        while (bar?.Controls[0].Controls[0].Text.StartsWith("●") != true && sw.ElapsedMilliseconds < 15_000)
+        {
+            Ui.Pump(20);
+            bar = Application.OpenForms.OfType<Form>().SingleOrDefault(f => f.GetType().Name == "RecordingControlBar");
+        }
+        return bar!;
+    }
+
+    [Fact]
+    public void Mp4WithSoundPausesAndStopsOnTheSameCommandAndGifIsSavedOnExit()
+    {
+        Item("Grabar sonido del sistema").PerformClick();
+        Assert.True(AppSettings.Load().RecordSystemAudio);
+
+        Click("Grabar vídeo (MP4)", Drag(100, 100, 300, 260));
+        var bar = WaitUntilRecording();
+        Ui.Pump(1500);
+        var pause = bar.Controls[0].Controls.OfType<Button>().First();
+        pause.PerformClick();
+        Assert.Equal("Reanudar", pause.Text);
+        Ui.Pump(2000);
+        pause.PerformClick();
+        Ui.Pump(1000);
+        Click("Grabar vídeo (MP4)");
+        var mp4 = WaitForFile("*.mp4");
+        Ui.Pump(1000);
+        var info = RecordingTests.Run("ffprobe", $"-v error -show_entries stream=codec_name:format=duration -of compact \"{mp4}\"");
+        Assert.Contains("codec_name=h264", info);
+        Assert.Contains("codec_name=aac", info);
+        var seconds = double.Parse(info.Substring(info.IndexOf("duration=") + 9).Trim(), System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(seconds, 2.0, 3.5);
+
+        Click("Grabar GIF animado", Drag(100, 100, 200, 180));
+        WaitUntilRecording();
+        Ui.Pump(1000);
+        Item("Salir").PerformClick();
+        using var gif = Image.FromFile(WaitForFile("*.gif"));
+        Assert.Equal(new Size(101, 81), gif.Size);
+    }
+
+    [Fact]
+    public void ARunningEditorReceivesTheNewCapture()
+    {
+        var start = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "Capturix.Editor.exe")) { UseShellExecute = false, RedirectStandardOutput = true };
+        using var editor = Process.Start(start)!;
+        try
+        {
+            Ui.Pump(1500);
+            Update(s => s.OpenEditorAfterCapture = true);
+            Click("Pantalla completa");
+            var path = WaitForFile("*.cpx");
+            Assert.Equal($"editor: recibido {path}", Ui.Wait(editor.StandardOutput.ReadLineAsync()));
+        }
+        finally
+        {
+            editor.Kill();
+        }
+    }
+
+    [Fact]
+    public void ThemeChoicePersistsAndColoursTheMenu()
+    {
+        var theme = (ToolStripMenuItem)Item("Tema").DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == "Oscuro");
+        theme.PerformClick();
+        Assert.Equal("dark", AppSettings.Load().Theme);
+        Menu.Show(10, 10);
+        Ui.Pump(300);
+        Assert.True(theme.Checked);
+        Assert.Equal(Color.FromArgb(43, 43, 43).ToArgb(), Menu.BackColor.ToArgb());
+        Menu.Close();
+    }
+
+    [Fact]
+    public void CommandLineChecksWriteTheirReports()
+    {
+        var dir = RecordingTests.TempDir();
+        var exe = typeof(TrayApplicationContext).Assembly.Location;
+        foreach (var (option, report) in new[] { ("--record-selftest", "record_selftest.txt"), ("--audio-devices", "audio_devices.txt") })
+        {
+            using var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {option} \"{dir}\"") { UseShellExecute = false })!;
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            Assert.True(File.Exists(Path.Combine(dir, report)), report);
+        }
+        Assert.Contains("RESULTADO: OK", File.ReadAllText(Path.Combine(dir, "record_selftest.txt")));
+        var devices = File.ReadAllLines(Path.Combine(dir, "audio_devices.txt"));
+        Assert.Equal(2, devices.Length);
+        Assert.All(devices, line => Assert.Contains("48000 Hz", line));
+    }
+}
