@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using Capturix.Core.Capture;
 using Capturix.Core.Hotkeys;
 using Capturix.Core.Interop;
@@ -10,6 +12,34 @@ namespace Capturix.Tests;
 
 internal static class Ui
 {
+    private static readonly BlockingCollection<Action> Work = [];
+
+    /// <summary>Every form lives on one UI thread, with the WinForms synchronization context, as in the program.</summary>
+    static Ui()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var work in Work.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    public static void Run(Action body)
+    {
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
+        {
+            try { body(); }
+            catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
+    }
+
     public static readonly Color Known = Color.FromArgb(20, 180, 60);
 
     public static Form Show(Rectangle bounds, string title = "Capturix prueba", Color? color = null)
@@ -42,7 +72,7 @@ internal static class Ui
 public class ScreenCaptureTests
 {
     [Fact]
-    public void FullScreenAndMonitorShowAKnownForm()
+    public void FullScreenAndMonitorShowAKnownForm() => Ui.Run(() =>
     {
         using var form = Ui.Show(new Rectangle(100, 120, 200, 150));
         using var full = ScreenCapture.CaptureVirtualScreen();
@@ -53,10 +83,10 @@ public class ScreenCaptureTests
         using var monitor = ScreenCapture.CaptureMonitorUnderCursor();
         Assert.Equal(Screen.PrimaryScreen.Bounds.Size, monitor.Size);
         Assert.Equal(Ui.Known.ToArgb(), monitor.GetPixel(110, 130).ToArgb());
-    }
+    });
 
     [Fact]
-    public void ActiveWindowIsTheFocusedForm()
+    public void ActiveWindowIsTheFocusedForm() => Ui.Run(() =>
     {
         using var form = Ui.Show(new Rectangle(300, 200, 160, 90), "Ventana activa de prueba");
         Cursor.Position = new Point(350, 250);
@@ -64,10 +94,10 @@ public class ScreenCaptureTests
         using var shot = ScreenCapture.CaptureForegroundWindow();
         Assert.Equal(new Size(160, 90), shot.Size);
         Assert.Equal(Ui.Known.ToArgb(), shot.GetPixel(80, 45).ToArgb());
-    }
+    });
 
     [Fact]
-    public void VisibleWindowsListTheFormAndHitTestFindsIt()
+    public void VisibleWindowsListTheFormAndHitTestFindsIt() => Ui.Run(() =>
     {
         using var form = Ui.Show(new Rectangle(400, 300, 120, 80), "Detectada");
         var windows = WindowEnumerator.GetVisibleWindows();
@@ -75,10 +105,10 @@ public class ScreenCaptureTests
         Assert.Equal(new Rectangle(400, 300, 120, 80), found.Bounds);
         Assert.Equal("Detectada", WindowEnumerator.HitTest(windows, new Point(450, 350))?.Title);
         Assert.NotEqual("Detectada", WindowEnumerator.HitTest(windows, new Point(390, 350))?.Title);
-    }
+    });
 
     [Fact]
-    public void ScrollingCaptureStitchesTheWholeContentOnce()
+    public void ScrollingCaptureStitchesTheWholeContentOnce() => Ui.Run(() =>
     {
         const int contentHeight = 1400;
         using var content = new Bitmap(200, contentHeight);
@@ -98,7 +128,7 @@ public class ScreenCaptureTests
         Assert.Equal(contentHeight, stitched.Height);
         for (int y = 0; y < contentHeight; y += 7)
             Assert.Equal(content.GetPixel(10, y).ToArgb(), stitched.GetPixel(10, y).ToArgb());
-    }
+    });
 }
 
 internal sealed class ScrollPanel : Panel
@@ -121,7 +151,7 @@ public class HotkeyTests
     }
 
     [Fact]
-    public void RegisteredBindingRunsWhenPressed()
+    public void RegisteredBindingRunsWhenPressed() => Ui.Run(() =>
     {
         using var hotkeys = new HotkeyWindow();
         int runs = 0;
@@ -132,5 +162,5 @@ public class HotkeyTests
         var sw = Stopwatch.StartNew();
         while (runs == 0 && sw.ElapsedMilliseconds < 5000) Ui.Pump(50);
         Assert.Equal(1, runs);
-    }
+    });
 }

@@ -11,22 +11,22 @@ namespace Capturix.Tests;
 /// <summary>The tray program as it starts, driven through its menu, its hotkeys and the X pointer.</summary>
 public sealed class TrayTests : IDisposable
 {
-    private readonly TrayApplicationContext _app;
-    private readonly string _folder;
+    private TrayApplicationContext _app = null!;
+    private string _folder = "";
 
-    public TrayTests()
+    public TrayTests() => Ui.Run(() =>
     {
         File.Delete(AppSettings.SettingsPath);
         _folder = Path.Combine(RecordingTests.TempDir(), "capturas");
         AppSettings.Update(s => { s.SaveLocation = "custom"; s.LibraryFolder = _folder; });
         _app = new TrayApplicationContext();
-    }
+    });
 
-    public void Dispose()
+    public void Dispose() => Ui.Run(() =>
     {
         _app.ExitThread();
         File.Delete(AppSettings.SettingsPath);
-    }
+    });
 
     private ContextMenuStrip Menu =>
         ((NotifyIcon)typeof(TrayApplicationContext).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_app)).ContextMenuStrip;
@@ -44,10 +44,12 @@ public sealed class TrayTests : IDisposable
     private void Update(Action<AppSettings> change)
     {
         AppSettings.Update(change);
-        Menu.Show(0, 0);
-        Ui.Pump(200);
-        Menu.Close();
+        RefreshMenu();
     }
+
+    /// <summary>What opening the menu does (a shown menu would keep Mono's pointer grab).</summary>
+    private void RefreshMenu() =>
+        typeof(TrayApplicationContext).GetMethod("RefreshMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_app, [Menu]);
 
     private string[] Files(string pattern) => Directory.Exists(_folder) ? Directory.GetFiles(_folder, pattern) : [];
 
@@ -63,7 +65,7 @@ public sealed class TrayTests : IDisposable
         $"mousemove {x0} {y0} mousedown 1 mousemove {(x0 + x1) / 2} {(y0 + y1) / 2} sleep 0.2 mousemove {x1} {y1} sleep 0.2 mouseup 1";
 
     [Fact]
-    public void FullScreenByHotkeyAndMonitorFromTheMenuSaveWithPngAndClipboard()
+    public void FullScreenByHotkeyAndMonitorFromTheMenuSaveWithPngAndClipboard() => Ui.Run(() =>
     {
         Update(s => s.SavePngCopy = true);
         Process.Start("xdotool", "key ctrl+shift+f")!.WaitForExit();
@@ -75,10 +77,10 @@ public sealed class TrayTests : IDisposable
         Update(s => s.FullScreenMode = "cursor");
         Click("Pantalla completa");
         Assert.Equal("Monitor", CpxFile.Read(WaitForFile("*.cpx", 2)).Metadata.Source);
-    }
+    });
 
     [Fact]
-    public void RegionIsDraggedOrAWindowClickedAndEscapeCancels()
+    public void RegionIsDraggedOrAWindowClickedAndEscapeCancels() => Ui.Run(() =>
     {
         Click("Capturar región", Drag(100, 100, 300, 250));
         var region = CpxFile.Read(WaitForFile("*.cpx"));
@@ -92,20 +94,60 @@ public sealed class TrayTests : IDisposable
         Click("Capturar región", "mousemove 560 350 click 1");
         var window = CpxFile.Read(WaitForFile("*.cpx", 2));
         Assert.Equal((180, 120, "Ventana: Objetivo"), (window.Page.Width, window.Page.Height, window.Metadata.Source));
-    }
+    });
 
     [Fact]
-    public void ActiveWindowTakesTheFocusedWindowAndItsTitle()
+    public void ScrollingCaptureOfATallWindowShowsItsStatusAndComesBackWhole() => Ui.Run(() =>
+    {
+        using var content = new Bitmap(200, 700);
+        for (int y = 0; y < content.Height; y++)
+            for (int x = 0; x < content.Width; x++)
+                content.SetPixel(x, y, Color.FromArgb(y % 256, y / 256 * 60, 90));
+        using var form = Ui.Show(new Rectangle(800, 300, 240, 200), "Larga");
+        var panel = new ScrollPanel { Dock = DockStyle.Fill, AutoScroll = true };
+        panel.Controls.Add(new PictureBox { Image = content, Size = content.Size });
+        form.Controls.Add(panel);
+        // Another program's window keeps its focus, and Mono sends the wheel to the focused control.
+        using var keepFocus = new System.Windows.Forms.Timer { Interval = 10, Enabled = true };
+        keepFocus.Tick += (_, _) => { if (!panel.Focused) panel.Focus(); };
+        Ui.Pump(300);
+        Click("Captura con desplazamiento", Drag(800, 300, 999, 499));
+        var sw = Stopwatch.StartNew();
+        while (!Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "ScrollStatusForm") && sw.ElapsedMilliseconds < 10_000) Ui.Pump(20);
+        Assert.True(sw.ElapsedMilliseconds < 10_000);
+        var cpx = CpxFile.Read(WaitForFile("*.cpx"));
+        Assert.Equal((200, 700, "Desplazamiento"), (cpx.Page.Width, cpx.Page.Height, cpx.Metadata.Source));
+    });
+
+    [Fact]
+    public void AnotherLocationMovesTheCapturesOnYes() => Ui.Run(() =>
+    {
+        Click("Pantalla completa");
+        var old = WaitForFile("*.cpx");
+        RefreshMenu();
+        var local = Item("Guardar capturas en").DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith("Este equipo"));
+        Process.Start("xdotool", "sleep 1.5 mousemove 640 400 key Return");
+        local.PerformClick();
+        var moved = Path.Combine(Common.Storage.StorageLocations.LocalFolder, Path.GetFileName(old));
+        var sw = Stopwatch.StartNew();
+        while (!File.Exists(moved) && sw.ElapsedMilliseconds < 10_000) Ui.Pump(100);
+        Assert.True(File.Exists(moved));
+        Assert.False(File.Exists(old));
+        Assert.Equal("local", AppSettings.Load().SaveLocation);
+    });
+
+    [Fact]
+    public void ActiveWindowTakesTheFocusedWindowAndItsTitle() => Ui.Run(() =>
     {
         using var target = Ui.Show(new Rectangle(200, 200, 150, 100), "Documento activo");
         Cursor.Position = new Point(250, 250);
         Click("Ventana activa");
         var cpx = CpxFile.Read(WaitForFile("*.cpx"));
         Assert.Equal((150, 100, "Ventana: Documento activo"), (cpx.Page.Width, cpx.Page.Height, cpx.Metadata.Source));
-    }
+    });
 
     [Fact]
-    public void TextOfTheAreaGoesToTheClipboardAndAnEmptyAreaLeavesIt()
+    public void TextOfTheAreaGoesToTheClipboardAndAnEmptyAreaLeavesIt() => Ui.Run(() =>
     {
         using var form = Ui.Show(new Rectangle(100, 100, 500, 120), "Texto", Color.White);
         form.Controls.Add(new Label { Text = "Hola mundo", Font = new Font("DejaVu Sans", 28), ForeColor = Color.Black, AutoSize = true, Location = new Point(20, 30) });
@@ -118,7 +160,7 @@ public sealed class TrayTests : IDisposable
         Click("Capturar texto (OCR)", Drag(400, 400, 600, 500));
         Ui.Pump(6000);
         Assert.Contains("Hola mundo", Clipboard.GetText());
-    }
+    });
 
     /// <summary>The control bar once its countdown is over.</summary>
     private static Form WaitUntilRecording()
@@ -134,7 +176,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Mp4WithSoundPausesAndStopsOnTheSameCommandAndGifIsSavedOnExit()
+    public void Mp4WithSoundPausesAndStopsOnTheSameCommandAndGifIsSavedOnExit() => Ui.Run(() =>
     {
         Item("Grabar sonido del sistema").PerformClick();
         Assert.True(AppSettings.Load().RecordSystemAudio);
@@ -163,10 +205,10 @@ public sealed class TrayTests : IDisposable
         Item("Salir").PerformClick();
         using var gif = Image.FromFile(WaitForFile("*.gif"));
         Assert.Equal(new Size(101, 81), gif.Size);
-    }
+    });
 
     [Fact]
-    public void ARunningEditorReceivesTheNewCapture()
+    public void ARunningEditorReceivesTheNewCapture() => Ui.Run(() =>
     {
         var start = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "Capturix.Editor.exe")) { UseShellExecute = false, RedirectStandardOutput = true };
         using var editor = Process.Start(start)!;
@@ -182,23 +224,21 @@ public sealed class TrayTests : IDisposable
         {
             editor.Kill();
         }
-    }
+    });
 
     [Fact]
-    public void ThemeChoicePersistsAndColoursTheMenu()
+    public void ThemeChoicePersistsAndColoursTheMenu() => Ui.Run(() =>
     {
         var theme = (ToolStripMenuItem)Item("Tema").DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == "Oscuro");
         theme.PerformClick();
         Assert.Equal("dark", AppSettings.Load().Theme);
-        Menu.Show(10, 10);
-        Ui.Pump(300);
+        RefreshMenu();
         Assert.True(theme.Checked);
         Assert.Equal(Color.FromArgb(43, 43, 43).ToArgb(), Menu.BackColor.ToArgb());
-        Menu.Close();
-    }
+    });
 
     [Fact]
-    public void CommandLineChecksWriteTheirReports()
+    public void CommandLineChecksWriteTheirReports() => Ui.Run(() =>
     {
         var dir = RecordingTests.TempDir();
         var exe = typeof(TrayApplicationContext).Assembly.Location;
@@ -213,5 +253,5 @@ public sealed class TrayTests : IDisposable
         var devices = File.ReadAllLines(Path.Combine(dir, "audio_devices.txt"));
         Assert.Equal(2, devices.Length);
         Assert.All(devices, line => Assert.Contains("48000 Hz", line));
-    }
+    });
 }

@@ -21,5 +21,8 @@ internal sealed class ScrollStatusForm : Form
             : new Point(Math.Max(screen.Left, region.Left - 10 - Width), region.Top);
     }
 
+    /// <summary>Sin activarse: el foco y la rueda siguen en la ventana que se desplaza.</summary>
+    protected override bool ShowWithoutActivation => true;
+
     public void SetStatus(string text) => _status.Text = text;
 }

@@ -567,8 +567,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
+    // Explorer by name: Mono's shell execute cannot open a folder.
     private void OpenLibraryFolder() =>
-        Process.Start(new ProcessStartInfo(_store.Folder) { UseShellExecute = true });
+        Process.Start("explorer.exe", $"\"{_store.Folder}\"");
 
     private static void OpenSettingsFile() =>
         Process.Start(new ProcessStartInfo("notepad.exe", $"\"{AppSettings.SettingsPath}\""));

@@ -28,7 +28,7 @@ static Display *dpy;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int grab_failed;
 static struct { Window hwnd; int id; KeyCode code; unsigned mods, vk, wmods; } hotkeys[MAX_HOTKEYS];
-static int hotkey_count;
+static int hotkey_count, loop_running;
 
 static Display *display(void)
 {
@@ -217,6 +217,8 @@ static void *hotkey_loop(void *unused)
     for (;;) {
         poll(&fd, 1, 100);
         pthread_mutex_lock(&lock);
+        /* With every hotkey unregistered the thread ends; the next registration starts another. */
+        if (hotkey_count == 0) { loop_running = 0; pthread_mutex_unlock(&lock); return NULL; }
         while (XPending(dpy)) {
             XEvent ev;
             XNextEvent(dpy, &ev);
@@ -244,7 +246,7 @@ static void *hotkey_loop(void *unused)
 
 BOOL RegisterHotKey(Window hwnd, int id, unsigned mods, unsigned vk)
 {
-    static pthread_t thread;
+    pthread_t thread;
     BOOL ok = 0;
     pthread_mutex_lock(&lock);
     KeySym sym = keysym_of(vk);
@@ -269,7 +271,10 @@ BOOL RegisterHotKey(Window hwnd, int id, unsigned mods, unsigned vk)
     hotkeys[hotkey_count].hwnd = hwnd; hotkeys[hotkey_count].id = id; hotkeys[hotkey_count].code = code;
     hotkeys[hotkey_count].mods = xmods; hotkeys[hotkey_count].vk = vk; hotkeys[hotkey_count].wmods = mods & 0xF;
     hotkey_count++;
-    if (!thread) pthread_create(&thread, NULL, hotkey_loop, NULL);
+    if (!loop_running && pthread_create(&thread, NULL, hotkey_loop, NULL) == 0) {
+        pthread_detach(thread);
+        loop_running = 1;
+    }
     ok = 1;
 done:
     pthread_mutex_unlock(&lock);

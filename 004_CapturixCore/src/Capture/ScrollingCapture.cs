@@ -19,15 +19,15 @@ public sealed class ScrollingCapture
     public async Task<Bitmap> RunAsync(Rectangle region, IProgress<string> progress)
     {
         var rows = new List<int[]>();
-        var previous = CaptureRows(region);
+        // Lo que tapaba la región (el selector) tiene que repintarse antes de la primera captura.
+        var previous = await CaptureSettledAsync(region);
         rows.AddRange(previous);
         progress.Report($"Capturando… {rows.Count} px");
         while (rows.Count < MaxHeight)
         {
             Cursor.Position = new Point(region.X + region.Width / 2, region.Y + region.Height / 2);
             Native.MouseWheel(-NotchesPerStep);
-            await Task.Delay(SettleMs);
-            var next = CaptureRows(region);
+            var next = await CaptureSettledAsync(region);
             var moved = FindShift(previous, next);
             // Un paso que no trae nada nuevo es el final del contenido.
             if (moved == 0) break;
@@ -37,6 +37,21 @@ public sealed class ScrollingCapture
         }
         progress.Report($"Terminado: {region.Width} × {rows.Count} px");
         return ToBitmap(rows, region.Width);
+    }
+
+    /// <summary>Captura la región cuando deja de cambiar (desplazamiento suave, repintado lento).</summary>
+    private static async Task<List<int[]>> CaptureSettledAsync(Rectangle region)
+    {
+        await Task.Delay(SettleMs);
+        var rows = CaptureRows(region);
+        for (int i = 0; i < 10; i++)
+        {
+            await Task.Delay(SettleMs / 2);
+            var again = CaptureRows(region);
+            if (FindShift(rows, again) == 0) break;
+            rows = again;
+        }
+        return rows;
     }
 
     /// <summary>
