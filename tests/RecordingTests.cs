@@ -78,6 +78,32 @@ public class RecordingTests
     }
 
     [Fact]
+    public void BothSourcesAreMixedIntoContiguousChunksAndPauseDropsSound()
+    {
+        var chunks = new List<AudioChunk>();
+        using var recorder = new AudioRecorder(true, true, c => { lock (chunks) chunks.Add(c); });
+        recorder.Start();
+        Thread.Sleep(400);
+        recorder.Paused = true;
+        Thread.Sleep(100);
+        lock (chunks) chunks.Clear();
+        Thread.Sleep(300);
+        Assert.Empty(chunks);
+        recorder.Paused = false;
+        Thread.Sleep(300);
+        recorder.Stop();
+        lock (chunks)
+        {
+            Assert.NotEmpty(chunks);
+            for (int i = 1; i < chunks.Count; i++)
+                Assert.InRange(chunks[i].Start100ns - chunks[i - 1].Start100ns - chunks[i - 1].Duration100ns, -1, 1);
+            // 440 Hz and 660 Hz tones of 0.25 each: only their sum reaches past 0.3 of full scale.
+            var peak = chunks.SelectMany(c => Enumerable.Range(0, c.Pcm.Length / 2).Select(i => Math.Abs((int)BitConverter.ToInt16(c.Pcm, i * 2)))).Max();
+            Assert.True(peak > 0.3 * short.MaxValue, $"pico {peak}");
+        }
+    }
+
+    [Fact]
     public void AudioProbesNameTheirDeviceAndHearSound()
     {
         foreach (var (loopback, device) in new[] { (true, "bucle"), (false, "Micrófono") })

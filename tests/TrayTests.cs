@@ -181,6 +181,13 @@ public sealed class TrayTests : IDisposable
         Item("Grabar sonido del sistema").PerformClick();
         Assert.True(AppSettings.Load().RecordSystemAudio);
 
+        // Stopped during the countdown: nothing is left behind.
+        Click("Grabar vídeo (MP4)", Drag(100, 100, 300, 260));
+        Ui.Pump(3000);
+        Click("Grabar vídeo (MP4)");
+        Ui.Pump(3000);
+        Assert.Empty(Files("*.mp4"));
+
         Click("Grabar vídeo (MP4)", Drag(100, 100, 300, 260));
         var bar = WaitUntilRecording();
         Ui.Pump(1500);

@@ -113,12 +113,6 @@ int GetWindowTextW(Window w, uint16_t *buffer, int max)
     return n;
 }
 
-int GetWindowTextLengthW(Window w)
-{
-    uint16_t buffer[1024];
-    return GetWindowTextW(w, buffer, 1024);
-}
-
 BOOL GetWindowRect(Window w, RECT *rect)
 {
     XWindowAttributes a;
