@@ -66,9 +66,8 @@ internal sealed class RecordingSession : IDisposable
 
     private void StartCapturing()
     {
-        // H.264 en yuv420p pide lados pares.
-        int width = _format == RecordingFormat.Mp4 ? _region.Width & ~1 : _region.Width;
-        int height = _format == RecordingFormat.Mp4 ? _region.Height & ~1 : _region.Height;
+        // Mp4Sink recorta a lados pares, como pide H.264 en yuv420p.
+        var (width, height) = (_region.Width, _region.Height);
         if (_format == RecordingFormat.Mp4)
         {
             var mp4 = new Mp4Sink(_path, width, height, _fps, _systemAudio || _microphone);
@@ -83,7 +82,7 @@ internal sealed class RecordingSession : IDisposable
         _clock.Start();
         _ticker.Interval = 500;
         _bar?.ShowRecording(TimeSpan.Zero, false, _formatName);
-        _loop = Task.Run(() => CaptureLoop(new Rectangle(_region.Location, new Size(width, height))));
+        _loop = Task.Run(() => CaptureLoop(_region));
         Log.Info($"Grabando {_formatName} de {width}x{height} a {_fps} fps en {_path}");
     }
 
@@ -130,44 +129,42 @@ internal sealed class RecordingSession : IDisposable
 
     public async Task StopAsync()
     {
-        if (_stopping) return;
-        _stopping = true;
-        _ticker.Stop();
+        if (!BeginStop()) return;
         _bar?.ShowSaving();
-        try
-        {
-            await Task.Run(Finish);
-            _completion.TrySetResult(_sink is null ? null : _path);
-        }
-        catch (Exception ex)
-        {
-            _completion.TrySetException(ex);
-        }
+        await Task.Run(Finish);
     }
 
     /// <summary>Termina el archivo en este hilo: la bandeja se cierra justo después.</summary>
     public void StopForExit()
     {
-        if (_stopping) return;
+        if (!BeginStop()) return;
+        Finish();
+        if (Completion.IsFaulted) Log.Error("No se pudo terminar la grabación al salir", Completion.Exception);
+    }
+
+    /// <summary>False si ya se estaba parando.</summary>
+    private bool BeginStop()
+    {
+        if (_stopping) return false;
         _stopping = true;
         _ticker.Stop();
+        return true;
+    }
+
+    /// <summary>Espera a la captura, cierra el archivo y resuelve <see cref="Completion"/>.</summary>
+    private void Finish()
+    {
         try
         {
-            Finish();
+            _loop?.Wait();
+            _audio?.Stop();
+            if (_sink is not null) lock (_sink) _sink.Complete();
             _completion.TrySetResult(_sink is null ? null : _path);
         }
         catch (Exception ex)
         {
-            Log.Error("No se pudo terminar la grabación al salir", ex);
             _completion.TrySetException(ex);
         }
-    }
-
-    private void Finish()
-    {
-        _loop?.Wait();
-        _audio?.Stop();
-        if (_sink is not null) lock (_sink) _sink.Complete();
     }
 
     public void Dispose()

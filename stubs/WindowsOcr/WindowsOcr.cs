@@ -91,7 +91,6 @@ namespace Windows.Media.Ocr
     public sealed class OcrResult(IReadOnlyList<OcrLine> lines)
     {
         public IReadOnlyList<OcrLine> Lines { get; } = lines;
-        public string Text => string.Join(" ", Lines.Select(l => l.Text));
     }
 
     public sealed class OcrEngine

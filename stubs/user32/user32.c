@@ -69,7 +69,7 @@ Window GetForegroundWindow(void)
     return focus;
 }
 
-/* Title as UTF-8: _NET_WM_NAME first, else WM_NAME, searched down the first child windows. */
+/* Title as UTF-8: _NET_WM_NAME first, else WM_NAME. */
 static char *title_utf8(Window w)
 {
     Atom type, utf8 = XInternAtom(dpy, "UTF8_STRING", False);

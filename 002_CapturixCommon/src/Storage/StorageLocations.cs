@@ -80,8 +80,7 @@ public static class StorageLocations
     private static bool IsUnder(string folder, string? root)
     {
         if (string.IsNullOrEmpty(folder) || root is null) return false;
-        var full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        var prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        return full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+        static string WithSeparator(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)) + Path.DirectorySeparatorChar;
+        return WithSeparator(folder).StartsWith(WithSeparator(root), StringComparison.OrdinalIgnoreCase);
     }
 }
