@@ -61,11 +61,32 @@ internal static class Ui
         while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
     }
 
-    public static T Wait<T>(Task<T> task)
+    /// <summary>Pumps messages until the condition holds or the time is up; true if it holds.</summary>
+    public static bool WaitFor(Func<bool> condition, int ms)
     {
         var sw = Stopwatch.StartNew();
-        while (!task.IsCompleted && sw.ElapsedMilliseconds < 60_000) { Application.DoEvents(); Thread.Sleep(10); }
-        return task.IsCompleted ? task.GetAwaiter().GetResult() : throw new TimeoutException();
+        while (!condition() && sw.ElapsedMilliseconds < ms) Pump(20);
+        return condition();
+    }
+
+    public static T Wait<T>(Task<T> task) =>
+        WaitFor(() => task.IsCompleted, 60_000) ? task.GetAwaiter().GetResult() : throw new TimeoutException();
+
+    /// <summary>A form whose focused panel scrolls a picture of distinct rows (disposed with the form).</summary>
+    public static (Form Form, Panel Panel, Bitmap Content) ShowScrollable(Rectangle bounds, int width, int height)
+    {
+        var content = new Bitmap(width, height);
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+                content.SetPixel(x, y, Color.FromArgb(y % 256, y / 256 * 40, 128));
+        var form = Show(bounds, "Larga");
+        form.Disposed += (_, _) => content.Dispose();
+        var panel = new ScrollPanel { Dock = DockStyle.Fill, AutoScroll = true };
+        panel.Controls.Add(new PictureBox { Image = content, Size = content.Size });
+        form.Controls.Add(panel);
+        panel.Focus();
+        Pump(300);
+        return (form, panel, content);
     }
 }
 
@@ -111,16 +132,8 @@ public class ScreenCaptureTests
     public void ScrollingCaptureStitchesTheWholeContentOnce() => Ui.Run(() =>
     {
         const int contentHeight = 1400;
-        using var content = new Bitmap(200, contentHeight);
-        for (int y = 0; y < contentHeight; y++)
-            for (int x = 0; x < 200; x++)
-                content.SetPixel(x, y, Color.FromArgb(y % 256, y / 256 * 40, 128));
-        using var form = Ui.Show(new Rectangle(50, 50, 260, 300), "Larga");
-        var panel = new ScrollPanel { Dock = DockStyle.Fill, AutoScroll = true };
-        panel.Controls.Add(new PictureBox { Image = content, Size = content.Size, Location = Point.Empty });
-        form.Controls.Add(panel);
-        panel.Focus();
-        Ui.Pump(300);
+        var (form, panel, content) = Ui.ShowScrollable(new Rectangle(50, 50, 260, 300), 200, contentHeight);
+        using var shown = form;
 
         var region = new Rectangle(panel.PointToScreen(Point.Empty), new Size(200, 300));
         using var stitched = Ui.Wait(new ScrollingCapture().RunAsync(region, new Progress<string>()));
@@ -159,8 +172,7 @@ public class HotkeyTests
         Assert.True(hotkeys.Register(binding, () => runs++));
         Assert.False(hotkeys.Register(binding, () => { }));
         Process.Start("xdotool", "key ctrl+alt+k")!.WaitForExit();
-        var sw = Stopwatch.StartNew();
-        while (runs == 0 && sw.ElapsedMilliseconds < 5000) Ui.Pump(50);
+        Ui.WaitFor(() => runs > 0, 5000);
         Assert.Equal(1, runs);
     });
 }

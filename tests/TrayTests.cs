@@ -55,8 +55,7 @@ public sealed class TrayTests : IDisposable
 
     private string WaitForFile(string pattern, int count = 1, int ms = 15_000)
     {
-        var sw = Stopwatch.StartNew();
-        while (Files(pattern).Length < count && sw.ElapsedMilliseconds < ms) Ui.Pump(100);
+        Ui.WaitFor(() => Files(pattern).Length >= count, ms);
         Ui.Pump(300);
         return Files(pattern).OrderBy(File.GetLastWriteTimeUtc).Last();
     }
@@ -99,22 +98,14 @@ public sealed class TrayTests : IDisposable
     [Fact]
     public void ScrollingCaptureOfATallWindowShowsItsStatusAndComesBackWhole() => Ui.Run(() =>
     {
-        using var content = new Bitmap(200, 700);
-        for (int y = 0; y < content.Height; y++)
-            for (int x = 0; x < content.Width; x++)
-                content.SetPixel(x, y, Color.FromArgb(y % 256, y / 256 * 60, 90));
-        using var form = Ui.Show(new Rectangle(800, 300, 240, 200), "Larga");
-        var panel = new ScrollPanel { Dock = DockStyle.Fill, AutoScroll = true };
-        panel.Controls.Add(new PictureBox { Image = content, Size = content.Size });
-        form.Controls.Add(panel);
+        var (form, panel, _) = Ui.ShowScrollable(new Rectangle(800, 300, 240, 200), 200, 700);
+        using var shown = form;
         // Another program's window keeps its focus, and Mono sends the wheel to the focused control.
         using var keepFocus = new System.Windows.Forms.Timer { Interval = 10, Enabled = true };
         keepFocus.Tick += (_, _) => { if (!panel.Focused) panel.Focus(); };
         Ui.Pump(300);
         Click("Captura con desplazamiento", Drag(800, 300, 999, 499));
-        var sw = Stopwatch.StartNew();
-        while (!Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "ScrollStatusForm") && sw.ElapsedMilliseconds < 10_000) Ui.Pump(20);
-        Assert.True(sw.ElapsedMilliseconds < 10_000);
+        Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "ScrollStatusForm"), 10_000));
         var cpx = CpxFile.Read(WaitForFile("*.cpx"));
         Assert.Equal((200, 700, "Desplazamiento"), (cpx.Page.Width, cpx.Page.Height, cpx.Metadata.Source));
     });
@@ -129,9 +120,7 @@ public sealed class TrayTests : IDisposable
         Process.Start("xdotool", "sleep 1.5 mousemove 640 400 key Return");
         local.PerformClick();
         var moved = Path.Combine(Common.Storage.StorageLocations.LocalFolder, Path.GetFileName(old));
-        var sw = Stopwatch.StartNew();
-        while (!File.Exists(moved) && sw.ElapsedMilliseconds < 10_000) Ui.Pump(100);
-        Assert.True(File.Exists(moved));
+        Assert.True(Ui.WaitFor(() => File.Exists(moved), 10_000));
         Assert.False(File.Exists(old));
         Assert.Equal("local", AppSettings.Load().SaveLocation);
     });
@@ -153,8 +142,7 @@ public sealed class TrayTests : IDisposable
         form.Controls.Add(new Label { Text = "Hola mundo", Font = new Font("DejaVu Sans", 28), ForeColor = Color.Black, AutoSize = true, Location = new Point(20, 30) });
         Ui.Pump(300);
         Click("Capturar texto (OCR)", Drag(105, 105, 590, 210));
-        var sw = Stopwatch.StartNew();
-        while (!Clipboard.GetText().Contains("Hola") && sw.ElapsedMilliseconds < 15_000) Ui.Pump(200);
+        Ui.WaitFor(() => Clipboard.GetText().Contains("Hola"), 15_000);
         Assert.Contains("Hola mundo", Clipboard.GetText());
 
         Click("Capturar texto (OCR)", Drag(400, 400, 600, 500));
@@ -165,13 +153,9 @@ public sealed class TrayTests : IDisposable
     /// <summary>The control bar once its countdown is over.</summary>
     private static Form WaitUntilRecording()
     {
-        var sw = Stopwatch.StartNew();
         Form? bar = null;
-        while (bar?.Controls[0].Controls[0].Text.StartsWith("●") != true && sw.ElapsedMilliseconds < 15_000)
-        {
-            Ui.Pump(20);
-            bar = Application.OpenForms.OfType<Form>().SingleOrDefault(f => f.GetType().Name == "RecordingControlBar");
-        }
+        Ui.WaitFor(() => (bar = Application.OpenForms.OfType<Form>().SingleOrDefault(f => f.GetType().Name == "RecordingControlBar"))
+            ?.Controls[0].Controls[0].Text.StartsWith("●") == true, 15_000);
         return bar!;
     }
 
