@@ -63,6 +63,28 @@ public sealed class TrayTests : IDisposable
     private static string Drag(int x0, int y0, int x1, int y1) =>
         $"mousemove {x0} {y0} mousedown 1 mousemove {(x0 + x1) / 2} {(y0 + y1) / 2} sleep 0.2 mousemove {x1} {y1} sleep 0.2 mouseup 1";
 
+    /// <summary>
+    /// Opens the region selector and, once the earlier job has ended (or been ended) inside it, asks
+    /// for a full screen capture: the selector still holds the capture guard, so nothing is saved.
+    /// </summary>
+    private void FullScreenIsDroppedWhileSelecting(Func<bool> earlierJobEnded, Action? endEarlierJob = null)
+    {
+        async Task InsideSelector()
+        {
+            await Task.Delay(1000);
+            endEarlierJob?.Invoke();
+            while (!earlierJobEnded()) await Task.Delay(100);
+            Click("Pantalla completa");
+            await Task.Delay(2500);
+            Application.OpenForms.OfType<RegionSelectorForm>().Single().DialogResult = DialogResult.Cancel;
+        }
+        var inside = InsideSelector();
+        Click("Capturar región");
+        Assert.True(Ui.WaitFor(() => inside.IsCompleted, 30_000));
+        Ui.Pump(1000);
+        Assert.Empty(Files("*.cpx"));
+    }
+
     [Fact]
     public void FullScreenByHotkeyAndMonitorFromTheMenuSaveWithPngAndClipboard() => Ui.Run(() =>
     {
@@ -148,6 +170,12 @@ public sealed class TrayTests : IDisposable
         Click("Capturar texto (OCR)", Drag(400, 400, 600, 500));
         Ui.Pump(6000);
         Assert.Contains("Hola mundo", Clipboard.GetText());
+
+        // The recognition ends while a region is being selected.
+        Clipboard.SetText("-");
+        Click("Capturar texto (OCR)", Drag(105, 105, 590, 210));
+        Ui.Pump(1000);
+        FullScreenIsDroppedWhileSelecting(() => Clipboard.GetText().Contains("Hola"));
     });
 
     /// <summary>The control bar once its countdown is over.</summary>
@@ -190,11 +218,17 @@ public sealed class TrayTests : IDisposable
         var seconds = double.Parse(info.Substring(info.IndexOf("duration=") + 9).Trim(), System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(seconds, 2.0, 3.5);
 
+        // The recording is stopped, and ends, while a region is being selected.
+        Click("Grabar GIF animado", Drag(100, 100, 200, 180));
+        WaitUntilRecording();
+        FullScreenIsDroppedWhileSelecting(() => typeof(TrayApplicationContext).GetField("_recording", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_app) is null,
+            () => Click("Grabar GIF animado"));
+
         Click("Grabar GIF animado", Drag(100, 100, 200, 180));
         WaitUntilRecording();
         Ui.Pump(1000);
         Item("Salir").PerformClick();
-        using var gif = Image.FromFile(WaitForFile("*.gif"));
+        using var gif = Image.FromFile(WaitForFile("*.gif", 2));
         Assert.Equal(new Size(101, 81), gif.Size);
     });
 

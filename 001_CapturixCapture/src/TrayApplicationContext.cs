@@ -346,6 +346,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         if (_capturing) return;
         _capturing = true;
+        var holdsGuard = true;
         Bitmap? image = null;
         try
         {
@@ -361,8 +362,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 image = ScreenCapture.Crop(selection.Image, rect);
             }
             // The guard is released as soon as the crop exists, so a new capture can start while
-            // OCR is still running. The finally block clears it again, which does no harm.
-            _capturing = false; // el OCR va en segundo plano; no bloquea la captura
+            // OCR is still running. From then on it belongs to that capture, not to this one.
+            _capturing = holdsGuard = false; // el OCR va en segundo plano; no bloquea la captura
 
             var sw = Stopwatch.StartNew();
             var outcome = await BitmapOcr.RecognizeAsync(image);
@@ -387,7 +388,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
         finally
         {
-            _capturing = false;
+            if (holdsGuard) _capturing = false;
             image?.Dispose();
         }
     }
@@ -559,7 +560,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
         finally
         {
-            _capturing = false;
+            // Once the session exists the guard was released and may belong to a newer capture.
+            if (session is null) _capturing = false;
             // This is cleared on every exit path, so the next recording command starts a new
             // session instead of calling Stop on a disposed one.
             _recording = null;
