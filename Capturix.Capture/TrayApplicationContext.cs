@@ -81,7 +81,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _themeMenu = new ToolStripMenuItem("Tema");
         foreach (var mode in ThemeMode.All)
         {
-            var item = new ToolStripMenuItem(mode == "system" ? "Sistema (sigue a Windows)" : ThemeMode.DisplayName(mode))
+            var item = new ToolStripMenuItem(mode == ThemeMode.System ? "Sistema (sigue a Windows)" : ThemeMode.DisplayName(mode))
             {
                 Tag = mode
             };
@@ -142,11 +142,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         // Missing cloud apps get an install hint in place of a folder. A custom entry shows its
         // folder only once it is available.
-        var label = (target.Kind is "onedrive" or "googledrive" && !target.IsAvailable)
-            ? target.Kind == "onedrive"
+        var label = (target.Kind is SaveLocation.OneDrive or SaveLocation.GoogleDrive && !target.IsAvailable)
+            ? target.Kind == SaveLocation.OneDrive
                 ? "OneDrive (no está instalado)"
                 : "Google Drive (instala Google Drive para escritorio)"
-            : target.Kind == "custom"
+            : target.Kind == SaveLocation.Custom
                 ? target.IsAvailable ? $"Otra carpeta: {target.Folder}…" : "Otra carpeta…"
                 : $"{target.DisplayName} — {target.Folder}";
         if (target.Warning is not null) label += "  ⚠ sin sesión iniciada";
@@ -157,12 +157,12 @@ internal sealed class TrayApplicationContext : ApplicationContext
             Checked = target.Kind == _settings.SaveLocation,
             // Ubicaciones sin la app instalada se muestran deshabilitadas — explican
             // de un vistazo qué se puede activar. "Carpeta propia" siempre se deja elegir.
-            Enabled = target.IsAvailable || target.Kind == "custom"
+            Enabled = target.IsAvailable || target.Kind == SaveLocation.Custom
         };
         item.Click += (_, _) =>
         {
             // Custom asks for a folder first. Every other kind switches straight away.
-            if (target.Kind == "custom") _ = ChooseCustomFolderAsync();
+            if (target.Kind == SaveLocation.Custom) _ = ChooseCustomFolderAsync();
             else _ = ChangeSaveLocationAsync(target.Kind, null);
         };
         return item;
@@ -177,7 +177,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         };
         // Closing the dialog without choosing leaves the location unchanged.
         if (dialog.ShowDialog() == DialogResult.OK)
-            await ChangeSaveLocationAsync("custom", dialog.SelectedPath);
+            await ChangeSaveLocationAsync(SaveLocation.Custom, dialog.SelectedPath);
     }
 
     /// <summary>
