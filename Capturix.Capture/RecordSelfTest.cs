@@ -13,7 +13,7 @@ namespace Capturix.Capture;
 /// </summary>
 internal static class RecordSelfTest
 {
-    private const int W = 640, H = 360, Fps = 30, Frames = 60;
+    private const int W = 640, H = 360, Fps = 30, Frames = 60, SquareSize = 60;
 
     /// <summary>Ejecuta la comprobación; <c>0</c> si todo fue bien.</summary>
     public static int Run(string outDir)
@@ -154,7 +154,7 @@ internal static class RecordSelfTest
                 }
                 // The start time converts the sample index to 100 ns units. 200 000 units is the
                 // 20 ms length of one 960-sample chunk.
-                sink.WriteAudio(new AudioChunk(pcm, audioSampleIndex * 10_000_000L / 48_000, 20_000L * 10));
+                sink.WriteAudio(new AudioChunk(pcm, audioSampleIndex * 10_000_000L / 48_000, 200_000L));
                 audioSampleIndex += chunkFrames;
             }
         }
@@ -165,7 +165,7 @@ internal static class RecordSelfTest
     public static int RunDeviceCheck(string outDir)
     {
         Directory.CreateDirectory(outDir);
-        var report = new System.Text.StringBuilder();
+        var report = new StringBuilder();
         // Output loopback is probed first, then input, each for 1.5 s.
         foreach (bool loopback in new[] { true, false })
             report.AppendLine(AudioDeviceProbe.Probe(loopback, TimeSpan.FromSeconds(1.5)));
@@ -186,7 +186,7 @@ internal static class RecordSelfTest
             g.FillRectangle(back, 0, 0, W, H);
 
         var p = SquarePosition(frame);
-        g.FillRectangle(Brushes.Yellow, p.X, p.Y, Frames, Frames);
+        g.FillRectangle(Brushes.Yellow, p.X, p.Y, SquareSize, SquareSize);
         using var font = new Font("Segoe UI", 20, FontStyle.Bold);
         g.DrawString($"Fotograma {frame}", font, Brushes.White, 380, 20);
     }

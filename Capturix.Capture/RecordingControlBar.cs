@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Capturix.Core.Interop;
 
@@ -65,7 +64,7 @@ internal sealed class RecordingControlBar : Form
 
     private static Button MakeButton(string text)
     {
-        var button = new Button
+        return new Button
         {
             Text = text,
             AutoSize = true,
@@ -76,7 +75,6 @@ internal sealed class RecordingControlBar : Form
             Margin = new Padding(4, 2, 4, 2),
             Padding = new Padding(6, 2, 6, 2),
         };
-        return button;
     }
 
     /// <summary>

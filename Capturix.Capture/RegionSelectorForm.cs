@@ -294,10 +294,10 @@ internal sealed class RegionSelectorForm : Form
     /// </summary>
     private Rectangle MagnifierBounds()
     {
-        // The 40 px extra height holds the info strip, and the 2 px added to the result covers the
+        // The extra InfoHeight holds the info strip, and the 2 px added to the result covers the
         // outline pen. x and y fold independently, so near the bottom-right corner the magnifier
         // sits above and to the left.
-        int w = MagnifierSize, h = MagnifierSize + 40;
+        int w = MagnifierSize, h = MagnifierSize + InfoHeight;
         int x = _cursor.X + 24;
         int y = _cursor.Y + 24;
         if (x + w > ClientSize.Width)
