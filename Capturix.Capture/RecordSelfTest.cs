@@ -134,7 +134,7 @@ internal static class RecordSelfTest
             sink.WriteFrame(buffer, W * 4, t);
 
             // Audio hasta el final de este fotograma, en bloques de 960 muestras estéreo.
-            long endSample = (long)(f + 1) * 48_000 / Fps;
+            long endSample = (long)(f + 1) * AudioChunk.SampleRate / Fps;
             // 48 kHz at 30 fps is 1600 samples per frame. Whole chunks may overshoot: after frame
             // 0 the index is 1920 against a target of 1600, and the next frame continues from
             // there.
@@ -146,7 +146,7 @@ internal static class RecordSelfTest
                 {
                     // 16-bit little-endian PCM with the same sample in both channels. 12 000 is
                     // about 37% of full scale.
-                    short sample = (short)(Math.Sin(2 * Math.PI * 440 * (audioSampleIndex + i) / 48_000.0) * 12_000);
+                    short sample = (short)(Math.Sin(2 * Math.PI * 440 * (audioSampleIndex + i) / AudioChunk.SampleRate) * 12_000);
                     pcm[i * 4 + 0] = (byte)sample;
                     pcm[i * 4 + 1] = (byte)(sample >> 8);
                     pcm[i * 4 + 2] = (byte)sample;
@@ -154,7 +154,7 @@ internal static class RecordSelfTest
                 }
                 // The start time converts the sample index to 100 ns units. 200 000 units is the
                 // 20 ms length of one 960-sample chunk.
-                sink.WriteAudio(new AudioChunk(pcm, audioSampleIndex * 10_000_000L / 48_000, 200_000L));
+                sink.WriteAudio(new AudioChunk(pcm, audioSampleIndex * 10_000_000L / AudioChunk.SampleRate, 200_000L));
                 audioSampleIndex += chunkFrames;
             }
         }
